@@ -24,6 +24,7 @@ static class Bridge
         @"C:\Windows\System32\WDCryptoki.dll",
         @"C:\Windows\System32\ngp11v211.dll",
         @"C:\Windows\System32\SignatureP11.dll",      // Capricorn
+        Environment.GetEnvironmentVariable("PKCS11_DLL") ?? "",  // this machine's module, e.g. SoftHSM2
     };
 
     // Serialize all PKCS#11 calls — never parallel

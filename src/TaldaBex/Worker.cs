@@ -89,9 +89,9 @@ namespace TaldaBex
                     {
                         // Exit so SCM's recovery actions take over.
                         _logger.LogCritical("Bridge failed {Max} times in a row - exiting so SCM restarts the service", MaxFastFailures);
-                        // Throwing out of ExecuteAsync stops the host, so the process ends and SCM
-                        // recovery can act.
-                        throw new InvalidOperationException("Bridge keeps failing");
+                        // Throwing out of ExecuteAsync would stop the host gracefully (exit code 0),
+                        // so SCM would run no recovery; a non-zero exit code lets it act.
+                        Environment.Exit(1);
                     }
 
                     // Backoff index is fastFailures minus one, capped at the last entry: failures
