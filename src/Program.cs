@@ -179,11 +179,14 @@ static class Bridge
         if (string.IsNullOrEmpty(pin))
         { await WriteJson(res, new { error = "PIN_REQUIRED", message = "PIN is required" }, 400); return; }
 
-        // Passing the PIN lets slots with no certificates visible before login be searched again
-        // after login. Stub entries (empty serial) can still appear here if that login throws.
-        var tokens = GetPkcs11Tokens(pin);
+        // Certificates visible without login come first. The PIN goes to slots that show none
+        // only when the wanted certificate is not among them, so it is not tried on unrelated
+        // tokens.
+        var tokens = GetPkcs11Tokens().Where(t => t.CertSerial != "").ToList();
 
         var serial = doc.GetValueOrDefault("certSerial") ?? "";
+        if (!tokens.Any(t => string.IsNullOrEmpty(serial) || t.CertSerial.Equals(serial, StringComparison.OrdinalIgnoreCase)))
+            tokens = GetPkcs11Tokens(pin);
         // An unknown certSerial falls back to the first token rather than failing, so
         // CERT_NOT_FOUND is returned only when no token yields any entry at all.
         var selected = string.IsNullOrEmpty(serial)

@@ -77,6 +77,15 @@ public class BridgeFixture
 
     public static string LogDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GaltelioBridge");
 
+    // SoftHSM2 marks a token "user PIN count low" after a wrong PIN, until the next right one.
+    public static bool PinCountLow(string label)
+    {
+        var factories = new Pkcs11InteropFactories();
+        using var lib = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, Module, AppType.MultiThreaded);
+        return lib.GetSlotList(SlotsType.WithTokenPresent).Select(s => s.GetTokenInfo())
+            .First(t => t.Label.Trim() == label).TokenFlags.UserPinCountLow;
+    }
+
     public void UseConf(string name) => setenv("SOFTHSM2_CONF", Path.Combine(Dir, name), 1);
 
     public static async Task<string> WaitForPingAsync(int seconds = 5)

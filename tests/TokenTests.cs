@@ -79,6 +79,7 @@ public class TokenTests(BridgeFixture fixture) : BridgeTest
 
         (status, error) = await SignAsync(new { hash = Hash, pin = "9999", certSerial = fixture.Signer.SerialNumber });
         Assert.Equal((HttpStatusCode.BadRequest, "SIGN_FAILED"), (status, error.GetProperty("error").GetString()));
+        Assert.False(PinCountLow("private"));  // the PIN went to the chosen token alone
 
         fixture.UseConf("empty.conf");
         try { (status, error) = await SignAsync(new { hash = Hash, pin = Pin }); }
