@@ -225,20 +225,20 @@ static class Bridge
             };
             // Signed attributes must be hashed as a SET. Hashing the [0]-tagged form used inside
             // SignerInfo would give a different digest.
-            var cmsContent = new DerSet(attrs);   // DER SET — tag 0x31
-            byte[] cmsDer = ((Asn1Encodable)cmsContent).GetEncoded("DER");
+            var signedAttrs = new DerSet(attrs);   // DER SET — tag 0x31
+            byte[] signedAttrsDer = ((Asn1Encodable)signedAttrs).GetEncoded("DER");
 
             // The token signs the SHA-256 of the DER-encoded signed attributes
             byte[] attrsHash;
             using (var sha = SHA256.Create())
-                attrsHash = sha.ComputeHash(cmsDer);
+                attrsHash = sha.ComputeHash(signedAttrsDer);
 
             // The token signs the digest of the attributes, not the document hash. The document
             // hash reaches the signature only through the messageDigest attribute.
             byte[] rawSig = SignRawWithPkcs11(
                 selected.SlotId, selected.KeyId, attrsHash, pin, selected.Dll);
 
-            byte[] p7 = BuildPkcs7Cms(rawSig, cmsContent, selected.CertBytes);
+            byte[] p7 = BuildPkcs7Cms(rawSig, signedAttrs, selected.CertBytes);
 
             await WriteJson(res, new
             {
@@ -430,7 +430,7 @@ static class Bridge
 
                         ProcessCertObjects(certObjs, session, slot, tokenInfo, dll, results);
                     }
-                    catch (Exception ex2) { Log("Slot error: " + ex2.Message); }
+                    catch (Exception ex) { Log("Slot error: " + ex.Message); }
                 }
             }
             catch (Exception ex) { Log("PKCS11 init [" + Path.GetFileName(dll) + "]: " + ex.Message); }
@@ -496,9 +496,9 @@ static class Bridge
                     keyId,
                     dll));
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                Log("Cert read ERROR: " + ex3.Message);
+                Log("Cert read ERROR: " + ex.Message);
             }
         }
     }
