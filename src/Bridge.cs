@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -11,7 +10,6 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 static class Bridge
 {
@@ -104,7 +102,7 @@ static class Bridge
         try
         {
             var origin = req.Headers["Origin"] ?? "";
-            var originUri = Uri.TryCreate(origin, UriKind.Absolute, out var parsedOrigin) ? parsedOrigin : null;
+            Uri.TryCreate(origin, UriKind.Absolute, out var originUri);
             var originHost = originUri?.Host ?? "";
             // CORS headers are sent only for the listed https hosts or for localhost over http or
             // https. Other origins still get a response, but browsers will not expose it to the
@@ -226,7 +224,7 @@ static class Bridge
             // Signed attributes must be hashed as a SET. Hashing the [0]-tagged form used inside
             // SignerInfo would give a different digest.
             var signedAttrs = new DerSet(attrs);   // DER SET — tag 0x31
-            byte[] signedAttrsDer = ((Asn1Encodable)signedAttrs).GetEncoded("DER");
+            byte[] signedAttrsDer = signedAttrs.GetEncoded("DER");
 
             // The token signs the SHA-256 of the DER-encoded signed attributes
             byte[] attrsHash;
@@ -336,11 +334,8 @@ static class Bridge
             byte[] fullDigest = digestInfo.Concat(hashBytes).ToArray();
 
             // Raw RSA PKCS#1 v1.5 signature over the DigestInfo
-            byte[] signature;
             using (var mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS))
-                signature = session.Sign(mechanism, objs[0], fullDigest);
-
-            return signature;
+                return session.Sign(mechanism, objs[0], fullDigest);
         }
         finally
         {
